@@ -23,3 +23,10 @@ wait_for 5432
 su postgres -c "psql -qc \"ALTER USER postgres PASSWORD 'postgres'\""
 wait_for 6379
 wait_for 5672
+
+# The MongoDB stand-in (stubs/mongo): one server with a user and two databases, one empty.
+dotnet build -v q stubs/mongo
+up 27017 || setsid nohup dotnet run --no-build --project stubs/mongo -- 27017 app secret orders users >/tmp/mongo-27017.log 2>&1 &
+up 27018 || setsid nohup dotnet run --no-build --project stubs/mongo -- 27018 app secret >/tmp/mongo-27018.log 2>&1 &
+wait_for 27017
+wait_for 27018

@@ -37,4 +37,18 @@ public class DeviceTests
 
         Assert.False(new RabbitMqDevice("amqp://guest:guest@127.0.0.1:65536/").ConnectTest(_logger));
     }
+
+    [Fact]
+    public void MongoDevice_needs_a_listed_database_and_a_right_login()
+    {
+        Assert.True(new MongoDevice("mongodb://127.0.0.1:27017").ConnectTest(_logger));
+        Assert.True(new MongoDevice("mongodb://127.0.0.1:27017", "admin", "app", "secret").ConnectTest(_logger));
+
+        Assert.False(new MongoDevice("mongodb://127.0.0.1:27017", "admin", "app", "wrong").ConnectTest(_logger));
+        Assert.Equal(LogLevel.Warning, _logger.LatestRecord.Level);
+
+        Assert.False(new MongoDevice("mongodb://127.0.0.1:27018").ConnectTest(_logger));
+
+        Assert.Throws<ArgumentException>(() => new MongoDevice(""));
+    }
 }
