@@ -8,8 +8,6 @@ namespace MileZo.InfrastructureDetectors.Tests;
 
 public class InfrastructureDetectorTests
 {
-    internal const string Postgres = "Host=127.0.0.1;Username=postgres;Password=postgres";
-
     [Fact]
     public void EnsureInitlized_probes_every_device_of_the_host_in_the_order_added()
     {
@@ -18,7 +16,7 @@ public class InfrastructureDetectorTests
         builder.Services.AddSingleton(services =>
         {
             var detector = new InfrastructureDetector(services.GetRequiredService<ILoggerFactory>());
-            detector.AddDevice("db", new PostgresqlDevice(Postgres));
+            detector.AddDevice("db", new PostgresqlDevice("Host=127.0.0.1;Username=postgres;Password=postgres"));
             detector.AddDevice("cache", new RedisDevice("127.0.0.1:6379,localhost:6379"));
             detector.AddDevice("bus", new RabbitMqDevice("amqp://guest:guest@127.0.0.1:5672/"));
             return detector;
