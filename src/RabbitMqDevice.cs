@@ -33,7 +33,7 @@ public class RabbitMqDevice : IDevice
                 VirtualHost = connBuilder.VirtualHost,
                 UserName = connBuilder.UserName,
                 Password = connBuilder.Password,
-                Port = (int)connBuilder.Port,
+                Port = connBuilder.Port,
                 ContinuationTimeout = TimeSpan.FromSeconds(5),
                 Ssl = new SslOption { ServerName = connBuilder.HostName }
             }
