@@ -48,9 +48,7 @@ public class MongoDevice : IDevice
                 {
                     EnabledSslProtocols = SslProtocols.Tls12
                 };
-                var credential = MongoCredential.CreateCredential(_loginDatabase, _username, _password);
-
-                settings.Credential = credential;
+                settings.Credential = MongoCredential.CreateCredential(_loginDatabase, _username, _password);
             }
 
             MongoClient client =
