@@ -5,7 +5,7 @@ using RabbitMQ.Client;
 namespace MileZo.InfrastructureDetectors;
 public class RabbitMqDevice : IDevice
 {
-    private readonly string _conectionString;
+    private readonly string _connectionString;
 
     public InfrastructureDeviceType DeviceType => InfrastructureDeviceType.RabbitMQ;
 
@@ -15,7 +15,7 @@ public class RabbitMqDevice : IDevice
     /// </summary>
     public RabbitMqDevice(string conectionString)
     {
-        _conectionString = conectionString;
+        _connectionString = conectionString;
     }
 
 
@@ -25,7 +25,7 @@ public class RabbitMqDevice : IDevice
         {
             // Parse errors, such as a string that does not match or a port outside 0-65535,
             // surface as exceptions that count as a failed attempt.
-            var connBuilder = ConnectionStringBuilder.BuildConnectionString(_conectionString);
+            var connBuilder = ConnectionStringBuilder.BuildConnectionString(_connectionString);
 
             using var conn = new ConnectionFactory()
             {
@@ -56,7 +56,7 @@ public class RabbitMqDevice : IDevice
     {
         private const string ConnectionStringRegex = "^(.+)://(.+):(.+)@(.+):(.+)/(.*)$";
 
-        public string Portocal { get; set; }
+        public string Protocol { get; set; }
         public string UserName { get; set; }
         public string Password { get; set; }
         public string HostName { get; set; }
@@ -77,7 +77,7 @@ public class RabbitMqDevice : IDevice
                 throw new InvalidCastException("The given value is not a valid RabbitMQ connection string!");
             }
 
-            Portocal = matches.Groups[1].Value;
+            Protocol = matches.Groups[1].Value;
             UserName = matches.Groups[2].Value;
             Password = matches.Groups[3].Value;
             HostName = matches.Groups[4].Value;
